@@ -40,10 +40,10 @@ internal partial class Module1
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+	internal unsafe static void** __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void>* __onexitend_app_domain;
+	internal unsafe static void** __onexitend_app_domain;
 
 	[FixedAddressValueType]
 	internal unsafe static void* defaultDomainHandle;
@@ -69,10 +69,10 @@ internal partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public extern static void Sleep(uint p0);
 
-	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public extern static void gc(string p0, Exception p1);
+	public static void gc(string p0, Exception p1)
+	{
+		throw new b.ModuleLoadException(p0, p1);
+	}
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -84,15 +84,16 @@ internal partial class Module1
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	public extern static void gd();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	public extern static void ge(Exception p0, Exception p1);
+	public static void ge(Exception p0, Exception p1)
+	{
+		throw new b.ModuleLoadException("The C++ module failed to load, and its cleanup failed too: " + p1.Message, p0);
+	}
 
-	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public extern static void gf(EventHandler p0);
+	public static void gf(EventHandler p0)
+	{
+		AppDomain.CurrentDomain.DomainUnload += p0;
+		AppDomain.CurrentDomain.ProcessExit += p0;
+	}
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -503,7 +504,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasDefaultDomain()
 	{
-		return er() != null;
+		return GetDefaultDomainHandle() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -551,7 +552,7 @@ internal partial class Module1
 			// 128 bytes hold 32 slots, which is 128 / 32 = 4 bytes per slot. The stored begin and
 			// end pointers are encoded, and begin equal to end means the exit list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			bi = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			bi = (void**)_encode_pointer(intPtr.ToPointer());
 			bj = bi;
 			bh = 32u;
 			// Returns 0 when the default domain could not be ensured. The app domain variant below
@@ -568,7 +569,7 @@ internal partial class Module1
 		if (EnsureDefaultDomain() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = (void**)_encode_pointer(intPtr.ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -704,6 +705,10 @@ namespace Mirebex.Cadencii
 
 		public static void push_log(string s)
 		{
+			if (logger != null)
+			{
+				logger.WriteLine(s);
+			}
 		}
 	}
 }
