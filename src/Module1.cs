@@ -70,7 +70,7 @@ internal partial class Module1
 
 	unsafe static Module1()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		ConstructLanguageSupport(&languageSupport);
 		try
 		{
@@ -98,38 +98,38 @@ internal partial class Module1
 	{
 		if (dk() && !aw && __native_startup_state == __enative_startup_state.__uninitialized)
 		{
-			nativeState = b.Progress.State.Started;
+			nativeState = CrtImplementationDetails.Progress.State.Started;
 			__native_startup_state = __enative_startup_state.__initializing;
 			// The module has no native initializers to run.
 			__native_startup_state = __enative_startup_state.__initialized;
 			aw = true;
 			ba = true;
-			nativeState = b.Progress.State.Completed;
+			nativeState = CrtImplementationDetails.Progress.State.Completed;
 		}
 		if (dj() && !au)
 		{
-			perProcessState = b.Progress.State.Started;
+			perProcessState = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
 			au = true;
-			perProcessState = b.Progress.State.Completed;
+			perProcessState = CrtImplementationDetails.Progress.State.Completed;
 		}
 	}
 
-	internal unsafe static void eb(b.LanguageSupport* s)
+	internal unsafe static void eb(CrtImplementationDetails.LanguageSupport* s)
 	{
-		SetHandleTarget((c*)s, "The C++ module failed to load during vtable initialization.\n");
-		vtablesState = b.Progress.State.Started;
+		SetHandleTarget((gcroot*)s, "The C++ module failed to load during vtable initialization.\n");
+		vtablesState = CrtImplementationDetails.Progress.State.Started;
 		// The module has no native vtables to fix up.
-		vtablesState = b.Progress.State.Completed;
+		vtablesState = CrtImplementationDetails.Progress.State.Completed;
 		if (NeedsInitialization())
 		{
 			InitializeDefaultDomain(s);
 		}
-		SetHandleTarget((c*)s, "The C++ module failed to load during appdomain initialization.\n");
-		perAppDomainState = b.Progress.State.Started;
+		SetHandleTarget((gcroot*)s, "The C++ module failed to load during appdomain initialization.\n");
+		perAppDomainState = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_app_domain();
 		initialized = true;
-		perAppDomainState = b.Progress.State.Completed;
+		perAppDomainState = CrtImplementationDetails.Progress.State.Completed;
 		RegisterForUnloadEvents(s);
 		moduleInitialized = 1;
 	}

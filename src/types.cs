@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal class Progress
 	{
@@ -16,7 +16,7 @@ namespace b
 	/// <summary>Lives on the stack of the module's start; its first four bytes hold the handle of the failure message.</summary>
 	internal struct LanguageSupport
 	{
-		internal c message;
+		internal gcroot message;
 	}
 
 	internal class ThisModule
@@ -35,12 +35,12 @@ namespace b
 
 namespace std
 {
-	internal struct i
+	internal struct istream
 	{
 	}
 
 	/// <summary>A stream position.</summary>
-	internal struct j
+	internal struct streampos
 	{
 		internal int offset;
 
@@ -50,7 +50,7 @@ namespace std
 	}
 
 	/// <summary>A file stream: the native file it has open, or null.</summary>
-	internal unsafe struct k
+	internal unsafe struct ifstream
 	{
 		internal void* file;
 	}
@@ -71,7 +71,7 @@ namespace Mirebex.Cadencii
 
 /// <summary>The cell that holds a GC handle to a string, as AllocateHandle writes it.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct c
+internal struct gcroot
 {
 }
 
@@ -89,7 +89,7 @@ internal struct wavereader
 	internal byte open;
 
 	[FieldOffset(12)]
-	internal std.k stream;
+	internal std.ifstream stream;
 }
 
 internal struct HWAVEOUT__

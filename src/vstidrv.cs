@@ -19,22 +19,22 @@ internal partial class Module1
 	internal static int unloadStarted;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State vtablesState;
+	internal static CrtImplementationDetails.Progress.State vtablesState;
 
 	[FixedAddressValueType]
 	internal static bool initialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State nativeState;
+	internal static CrtImplementationDetails.Progress.State nativeState;
 
 	[FixedAddressValueType]
 	internal static int moduleInitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perAppDomainState;
+	internal static CrtImplementationDetails.Progress.State perAppDomainState;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perProcessState;
+	internal static CrtImplementationDetails.Progress.State perProcessState;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -71,7 +71,7 @@ internal partial class Module1
 
 	public static void gc(string p0, Exception p1)
 	{
-		throw new b.ModuleLoadException(p0, p1);
+		throw new CrtImplementationDetails.ModuleLoadException(p0, p1);
 	}
 
 	[SuppressUnmanagedCodeSecurity]
@@ -86,7 +86,7 @@ internal partial class Module1
 
 	public static void ge(Exception p0, Exception p1)
 	{
-		throw new b.ModuleLoadException("The C++ module failed to load, and its cleanup failed too: " + p1.Message, p0);
+		throw new CrtImplementationDetails.ModuleLoadException("The C++ module failed to load, and its cleanup failed too: " + p1.Message, p0);
 	}
 
 	public static void gf(EventHandler p0)
@@ -207,37 +207,37 @@ internal partial class Module1
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public extern static unsafe void gj(std.k* p0);
+	public extern static unsafe void gj(std.ifstream* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-	public extern static unsafe std.i* gk(std.i* p0, sbyte* p1, int p2);
+	public extern static unsafe std.istream* gk(std.istream* p0, sbyte* p1, int p2);
 
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public extern static unsafe int gl(std.i* p0);
+	public extern static unsafe int gl(std.istream* p0);
 
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public extern static unsafe std.i* gm(std.i* p0, std.j p1);
+	public extern static unsafe std.istream* gm(std.istream* p0, std.streampos p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public extern static unsafe std.k* gn(std.k* p0, int p1);
+	public extern static unsafe std.ifstream* gn(std.ifstream* p0, int p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-	public extern static unsafe void go(std.k* p0, char* p1, int p2, int p3);
+	public extern static unsafe void go(std.ifstream* p0, char* p1, int p2, int p3);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-	public extern static unsafe void gp(std.k* p0);
+	public extern static unsafe void gp(std.ifstream* p0);
 
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -308,34 +308,34 @@ internal partial class Module1
 
 	internal static void ResetPerAppDomainState()
 	{
-		perAppDomainState = b.Progress.State.Idle;
+		perAppDomainState = CrtImplementationDetails.Progress.State.Idle;
 	}
 
 	internal static void ResetNativeState()
 	{
-		nativeState = b.Progress.State.Idle;
+		nativeState = CrtImplementationDetails.Progress.State.Idle;
 	}
 
 	internal static void ResetPerProcessState()
 	{
-		perProcessState = b.Progress.State.Idle;
+		perProcessState = CrtImplementationDetails.Progress.State.Idle;
 	}
 
 	internal static void ResetVtablesState()
 	{
-		vtablesState = b.Progress.State.Idle;
+		vtablesState = CrtImplementationDetails.Progress.State.Idle;
 	}
 
-	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* s)
+	internal unsafe static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* s)
 	{
-		SetHandleTarget((c*)s, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetHandleTarget((gcroot*)s, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		dm();
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void RegisterForUnloadEvents(b.LanguageSupport* s)
+	internal unsafe static void RegisterForUnloadEvents(CrtImplementationDetails.LanguageSupport* s)
 	{
-		SetHandleTarget((c*)s, "The C++ module failed to load during registration for the unload events.\n");
+		SetHandleTarget((gcroot*)s, "The C++ module failed to load during registration for the unload events.\n");
 		gf(new EventHandler(DomainUnload));
 	}
 
@@ -384,7 +384,7 @@ internal partial class Module1
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal unsafe static void Cleanup(b.LanguageSupport* s, Exception innerException)
+	internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* s, Exception innerException)
 	{
 		try
 		{
@@ -410,7 +410,7 @@ internal partial class Module1
 	/// </summary>
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void Initialize(b.LanguageSupport* s)
+	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* s)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -418,7 +418,7 @@ internal partial class Module1
 		{
 			// The message stored here is what the catch block reports through gc if any later step
 			// throws. Each phase overwrites it first, so a failure names the phase it happened in.
-			SetHandleTarget((c*)s, "The C++ module failed to load.\n");
+			SetHandleTarget((gcroot*)s, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -436,23 +436,23 @@ internal partial class Module1
 			{
 				Cleanup(s, ex);
 			}
-			gc(GetHandleTarget((c*)s), ex);
+			gc(GetHandleTarget((gcroot*)s), ex);
 		}
 	}
 
-	internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* s)
+	internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* s)
 	{
-		AllocateHandle((c*)s);
+		AllocateHandle((gcroot*)s);
 		return s;
 	}
 
-	internal unsafe static void DestructLanguageSupport(b.LanguageSupport* s)
+	internal unsafe static void DestructLanguageSupport(CrtImplementationDetails.LanguageSupport* s)
 	{
-		FreeHandle((c*)s);
+		FreeHandle((gcroot*)s);
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static c* AllocateHandle(c* s)
+	internal unsafe static gcroot* AllocateHandle(gcroot* s)
 	{
 		// The handle starts with a null target, and its value is written into the first four bytes
 		// of s. SetHandleTarget, GetHandleTarget and FreeHandle all read it back from there.
@@ -462,7 +462,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void FreeHandle(c* s)
+	internal unsafe static void FreeHandle(gcroot* s)
 	{
 		IntPtr pointer = new IntPtr(*(int*)s);
 		GCHandle handle = (GCHandle)pointer;
@@ -471,7 +471,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static c* SetHandleTarget(c* s, string value)
+	internal unsafe static gcroot* SetHandleTarget(gcroot* s, string value)
 	{
 		IntPtr pointer = new IntPtr(*(int*)s);
 		GCHandle handle = (GCHandle)pointer;
@@ -479,7 +479,7 @@ internal partial class Module1
 		return s;
 	}
 
-	internal unsafe static string GetHandleTarget(c* s)
+	internal unsafe static string GetHandleTarget(gcroot* s)
 	{
 		IntPtr pointer = new IntPtr(*(int*)s);
 		GCHandle handle = (GCHandle)pointer;
@@ -579,7 +579,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
@@ -638,12 +638,12 @@ internal partial class Module1
 		// closing makes a second close do nothing.
 		if (*(byte*)((long)s + 8L) != 0)
 		{
-			gp((std.k*)((long)s + 12));
+			gp((std.ifstream*)((long)s + 12));
 			*(sbyte*)((long)s + 8) = 0;
 		}
 	}
 
-	internal unsafe static std.j* InitializeStreamPosition(std.j* s, int _Off)
+	internal unsafe static std.streampos* InitializeStreamPosition(std.streampos* s, int _Off)
 	{
 		*(int*)s = _Off;
 		*(long*)((long)s + 8) = 0L;

@@ -31,9 +31,9 @@ void Sleep(unsigned milliseconds) { usleep(milliseconds * 1000u); }
 
 /* C++ file stream: closes the file that the stream holds, if any. */
 
-struct __attribute__((packed)) k { FILE *file; };
+struct __attribute__((packed)) ifstream { FILE *file; };
 
-void gp(struct k *s)
+void gp(struct ifstream *s)
 {
 	if (s->file) {
 		fclose(s->file);

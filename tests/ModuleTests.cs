@@ -27,7 +27,7 @@ public unsafe class ModuleTests
 	private static void Restart()
 	{
 		Module1.ResetUnloadStarted();
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		Module1.ConstructLanguageSupport(&languageSupport);
 		Module1.Initialize(&languageSupport);
 		Module1.DestructLanguageSupport(&languageSupport);
@@ -39,7 +39,7 @@ public unsafe class ModuleTests
 		Assert.Equal(1, Module1.moduleInitialized);
 		Assert.True(Module1.initialized && Module1.au && Module1.aw && Module1.ba);
 		Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
-		Assert.Equal(new[] { b.Progress.State.Completed, b.Progress.State.Completed, b.Progress.State.Completed, b.Progress.State.Completed },
+		Assert.Equal(new[] { CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed },
 			new[] { Module1.vtablesState, Module1.nativeState, Module1.perProcessState, Module1.perAppDomainState });
 		Assert.False(Module1.NeedsInitialization());
 	}
@@ -77,14 +77,14 @@ public unsafe class ModuleTests
 	public void LoadFailuresEndInTheModuleLoadException()
 	{
 		var cause = new InvalidOperationException("cause");
-		var loadFailure = Assert.Throws<b.ModuleLoadException>(() => Module1.gc("The C++ module failed to load.\n", cause));
+		var loadFailure = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.gc("The C++ module failed to load.\n", cause));
 		Assert.Equal("The C++ module failed to load.\n", loadFailure.Message);
 		Assert.Same(cause, loadFailure.InnerException);
 
 		// Cleanup after a failed load runs the exit list; when that fails too, the cause is kept.
 		AddExitEntry(ref Module1.__onexitend_app_domain, &FailingExit);
 		Interlocked.Increment(ref Module1.ax);
-		var cleanupFailure = Assert.Throws<b.ModuleLoadException>(() => Module1.Cleanup(null, cause));
+		var cleanupFailure = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.Cleanup(null, cause));
 		Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
 		Assert.Same(cause, cleanupFailure.InnerException);
 		Assert.Contains("exit entry failed", cleanupFailure.Message);

@@ -62,7 +62,7 @@ public unsafe class TableTests
 	[Fact]
 	public void AStreamPositionStartsAtItsOffset()
 	{
-		std.j position = new std.j { offset = 1, position = 99, state = 7 };
+		std.streampos position = new std.streampos { offset = 1, position = 99, state = 7 };
 		Module1.InitializeStreamPosition(&position, 42);
 		Assert.Equal((42, 0L, Module1.cy), (position.offset, position.position, position.state));
 	}
