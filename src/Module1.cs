@@ -11,47 +11,48 @@ internal partial class Module1
 
 	internal static __enative_startup_state __native_startup_state;
 
-	// au: the per-process part is initialized. aw: the native part is initialized. ba: this
-	// module's start initialized the native part, so ExitCallback runs _cexit.
-	internal static bool au;
+	// nativeInitializedByStart: this module's start initialized the native part, so ExitCallback
+	// runs _cexit.
+	internal static bool perProcessInitialized;
 
-	internal static bool aw;
+	internal static bool nativeInitialized;
 
-	internal static bool ba;
+	internal static bool nativeInitializedByStart;
 
 	// The number of domains the module is loaded in.
-	internal static int ax;
+	internal static int domainCount;
 
 	// The module's exit list: its size, and its encoded begin and end.
-	internal static uint bh;
+	internal static uint __exit_list_size;
 
-	internal unsafe static void** bi;
+	internal unsafe static void** __onexitbegin_m;
 
-	internal unsafe static void** bj;
+	internal unsafe static void** __onexitend_m;
 
 	// Frames still to drop at the stream's start.
-	internal static int ce;
+	internal static int errorSamples;
 
 	// The stream has run past its end.
-	internal static bool cm;
+	internal static bool pastEnd;
 
 	// The initial conversion state of a stream position.
-	internal static int cy;
+	internal static int initialConversionState;
 
-	// The consonant-length table: each distinct length once (dc), each entry's slot in dc (dd),
-	// the number of entries (de), a byte an entry telling whether it has a length (df), and
-	// whether the table is loaded (dg).
-	internal unsafe static int* dc;
+	// The consonant-length table: each distinct length once, each entry's slot in those lengths,
+	// the number of entries, a byte an entry telling whether it has a length, and whether the
+	// table is loaded.
+	internal unsafe static int* autoPhonemeLengths;
 
-	internal unsafe static int* dd;
+	internal unsafe static int* autoPhonemeSlots;
 
-	internal static uint de;
+	internal static uint autoPhonemeCount;
 
-	internal unsafe static byte* df;
+	internal unsafe static byte* autoPhonemeAvailable;
 
-	internal static bool dg;
+	internal static bool autoPhonemeLoaded;
 
-	// The wave-out stream that fi feeds: a ring of headers over blocks of 16-bit stereo frames.
+	// The wave-out stream that AppendToWaveOut feeds: a ring of headers over blocks of 16-bit
+	// stereo frames.
 	internal const int WaveBlockFrames = 4096;
 
 	internal const int WaveBlockCount = 4;
@@ -83,39 +84,39 @@ internal partial class Module1
 	}
 
 	// The module has a per-process part.
-	internal static bool dj()
+	internal static bool HasPerProcess()
 	{
 		return true;
 	}
 
 	// The module has a native part.
-	internal static bool dk()
+	internal static bool HasNative()
 	{
 		return true;
 	}
 
-	internal static void dm()
+	internal static void InitializeNativeAndPerProcess()
 	{
-		if (dk() && !aw && __native_startup_state == __enative_startup_state.__uninitialized)
+		if (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized)
 		{
 			nativeState = CrtImplementationDetails.Progress.State.Started;
 			__native_startup_state = __enative_startup_state.__initializing;
 			// The module has no native initializers to run.
 			__native_startup_state = __enative_startup_state.__initialized;
-			aw = true;
-			ba = true;
+			nativeInitialized = true;
+			nativeInitializedByStart = true;
 			nativeState = CrtImplementationDetails.Progress.State.Completed;
 		}
-		if (dj() && !au)
+		if (HasPerProcess() && !perProcessInitialized)
 		{
 			perProcessState = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
-			au = true;
+			perProcessInitialized = true;
 			perProcessState = CrtImplementationDetails.Progress.State.Completed;
 		}
 	}
 
-	internal unsafe static void eb(CrtImplementationDetails.LanguageSupport* s)
+	internal unsafe static void InitializePhases(CrtImplementationDetails.LanguageSupport* s)
 	{
 		SetHandleTarget((gcroot*)s, "The C++ module failed to load during vtable initialization.\n");
 		vtablesState = CrtImplementationDetails.Progress.State.Started;
@@ -136,7 +137,7 @@ internal partial class Module1
 
 	internal unsafe static void _exit_callback()
 	{
-		RunExitList(ref bi, ref bj, ref bh);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
 	}
 
 	internal unsafe static void _app_exit_callback()
@@ -162,23 +163,23 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ee()
+	internal unsafe static void UninitializeDefaultDomain()
 	{
 		ExitCallback(null);
 	}
 
-	internal unsafe static void eq(object obj)
+	internal unsafe static void AllocateDefaultDomainHandle(object obj)
 	{
 		defaultDomainHandle = GCHandle.ToIntPtr(GCHandle.Alloc(obj)).ToPointer();
 	}
 
-	internal unsafe static void es()
+	internal unsafe static void FreeDefaultDomainHandle()
 	{
 		GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle)).Free();
 		defaultDomainHandle = null;
 	}
 
-	internal unsafe static void fi(float** data, uint length, double amp_left, double amp_right, bool last)
+	internal unsafe static void AppendToWaveOut(float** data, uint length, double amp_left, double amp_right, bool last)
 	{
 		if (waveOut == null)
 		{
@@ -204,14 +205,14 @@ internal partial class Module1
 			}
 			waveBlock = 0;
 			waveBlockFill = 0;
-			cm = false;
+			pastEnd = false;
 			firstBufferDue = true;
 		}
 		for (uint n = 0u; n < length; n++)
 		{
-			if (ce > 0)
+			if (errorSamples > 0)
 			{
-				ce--;
+				errorSamples--;
 				continue;
 			}
 			short* frame = waveBlocks + (waveBlock * WaveBlockFrames + waveBlockFill) * 2;
@@ -236,7 +237,7 @@ internal partial class Module1
 			Marshal.FreeHGlobal((IntPtr)waveHeaders);
 			Marshal.FreeHGlobal((IntPtr)waveBlocks);
 			waveOut = null;
-			cm = true;
+			pastEnd = true;
 		}
 	}
 
@@ -280,7 +281,7 @@ internal partial class Module1
 	// Loads the consonant-length table from autophoneme.txt beside the library: a line an index,
 	// holding a length, or "-" where the index has none. Returns the number of entries, or 0 when
 	// the file can't be read.
-	internal unsafe static int fw()
+	internal unsafe static int LoadAutoPhoneme()
 	{
 		string[] lines;
 		try
@@ -292,28 +293,28 @@ internal partial class Module1
 			return 0;
 		}
 		int count = lines.Length;
-		df = (byte*)@new((uint)count);
-		dd = (int*)@new((uint)count * 4u);
-		dc = (int*)@new((uint)count * 4u);
+		autoPhonemeAvailable = (byte*)@new((uint)count);
+		autoPhonemeSlots = (int*)@new((uint)count * 4u);
+		autoPhonemeLengths = (int*)@new((uint)count * 4u);
 		int slots = 0;
 		for (int index = 0; index < count; index++)
 		{
 			string line = lines[index].Trim();
-			df[index] = (byte)((line != "-") ? 1 : 0);
+			autoPhonemeAvailable[index] = (byte)((line != "-") ? 1 : 0);
 			int length = (line != "-") ? int.Parse(line) : 0;
 			int slot = 0;
-			while (slot < slots && dc[slot] != length)
+			while (slot < slots && autoPhonemeLengths[slot] != length)
 			{
 				slot++;
 			}
 			if (slot == slots)
 			{
-				dc[slots++] = length;
+				autoPhonemeLengths[slots++] = length;
 			}
-			dd[index] = slot;
+			autoPhonemeSlots[index] = slot;
 		}
-		de = (uint)count;
-		dg = true;
+		autoPhonemeCount = (uint)count;
+		autoPhonemeLoaded = true;
 		return count;
 	}
 }

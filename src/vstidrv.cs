@@ -69,9 +69,9 @@ internal partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public extern static void Sleep(uint p0);
 
-	public static void gc(string p0, Exception p1)
+	public static void ThrowModuleLoadException(string message, Exception innerException)
 	{
-		throw new CrtImplementationDetails.ModuleLoadException(p0, p1);
+		throw new CrtImplementationDetails.ModuleLoadException(message, innerException);
 	}
 
 	[SuppressUnmanagedCodeSecurity]
@@ -84,15 +84,15 @@ internal partial class Module1
 	[DllImport("x.x", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	public extern static void gd();
 
-	public static void ge(Exception p0, Exception p1)
+	public static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new CrtImplementationDetails.ModuleLoadException("The C++ module failed to load, and its cleanup failed too: " + p1.Message, p0);
+		throw new CrtImplementationDetails.ModuleLoadException("The C++ module failed to load, and its cleanup failed too: " + nestedException.Message, innerException);
 	}
 
-	public static void gf(EventHandler p0)
+	public static void RegisterModuleUninitializer(EventHandler handler)
 	{
-		AppDomain.CurrentDomain.DomainUnload += p0;
-		AppDomain.CurrentDomain.ProcessExit += p0;
+		AppDomain.CurrentDomain.DomainUnload += handler;
+		AppDomain.CurrentDomain.ProcessExit += handler;
 	}
 
 	[SuppressUnmanagedCodeSecurity]
@@ -287,7 +287,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		bool result = (dj() && !au) || (dk() && !aw && (int)__native_startup_state == 0);
+		bool result = (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && (int)__native_startup_state == 0);
 		return result;
 	}
 
@@ -329,14 +329,14 @@ internal partial class Module1
 	internal unsafe static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* s)
 	{
 		SetHandleTarget((gcroot*)s, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		dm();
+		InitializeNativeAndPerProcess();
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static void RegisterForUnloadEvents(CrtImplementationDetails.LanguageSupport* s)
 	{
 		SetHandleTarget((gcroot*)s, "The C++ module failed to load during registration for the unload events.\n");
-		gf(new EventHandler(DomainUnload));
+		RegisterModuleUninitializer(new EventHandler(DomainUnload));
 	}
 
 	internal static void InvokeAppExitCallback()
@@ -347,18 +347,18 @@ internal partial class Module1
 	internal unsafe static int ExitCallback(void* cookie)
 	{
 		_exit_callback();
-		au = false;
-		// _cexit runs only when ba is set. Clearing ba and the startup state afterwards keeps a
+		perProcessInitialized = false;
+		// _cexit runs only when nativeInitializedByStart is set. Clearing nativeInitializedByStart and the startup state afterwards keeps a
 		// second exit callback from running it again.
-		if (ba)
+		if (nativeInitializedByStart)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			ba = false;
+			nativeInitializedByStart = false;
 		}
-		// au and aw are both read by NeedsInitialization, so clearing them here changes what it
+		// perProcessInitialized and nativeInitialized are both read by NeedsInitialization, so clearing them here changes what it
 		// reports afterwards.
-		aw = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -371,13 +371,13 @@ internal partial class Module1
 		// marked initialized.
 		if (moduleInitialized != 0 && Interlocked.Exchange(ref unloadStarted, 1) == 0)
 		{
-			// Only the caller whose decrement brings ax to zero runs ee. Earlier callers only run
+			// Only the caller whose decrement brings domainCount to zero runs UninitializeDefaultDomain. Earlier callers only run
 			// the app exit callbacks.
-			bool flag = Interlocked.Decrement(ref ax) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			_app_exit_callback();
-			if (flag)
+			if (lastDomain)
 			{
-				ee();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -388,23 +388,23 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref ax) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			InvokeAppExitCallback();
-			if (flag)
+			if (lastDomain)
 			{
-				ee();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception ex)
 		{
-			// An exception thrown during cleanup is passed to ge together with the load failure,
+			// An exception thrown during cleanup is passed to ThrowNestedModuleLoadException together with the load failure,
 			// so the original cause is kept.
-			ge(innerException, ex);
+			ThrowNestedModuleLoadException(innerException, ex);
 		}
 	}
 
 	/// <summary>
-	/// The increment of ax and the setting of flag sit in a finally block inside a constrained
+	/// The increment of domainCount and the setting of counted sit in a finally block inside a constrained
 	/// region, so a thread abort cannot split them. The catch then calls Cleanup, and so undoes the
 	/// increment, only when the increment really happened.
 	/// </summary>
@@ -412,11 +412,11 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* s)
 	{
-		bool flag = false;
+		bool counted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			// The message stored here is what the catch block reports through gc if any later step
+			// The message stored here is what the catch block reports through ThrowModuleLoadException if any later step
 			// throws. Each phase overwrites it first, so a failure names the phase it happened in.
 			SetHandleTarget((gcroot*)s, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -425,18 +425,18 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref ax);
-				flag = true;
+				Interlocked.Increment(ref domainCount);
+				counted = true;
 			}
-			eb(s);
+			InitializePhases(s);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (counted)
 			{
 				Cleanup(s, ex);
 			}
-			gc(GetHandleTarget((gcroot*)s), ex);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)s), ex);
 		}
 	}
 
@@ -516,7 +516,7 @@ internal partial class Module1
 			// below, so a stale count from an earlier domain is dropped.
 			object obj = new object();
 			defaultDomainHandle = null;
-			eq(obj);
+			AllocateDefaultDomainHandle(obj);
 			defaultDomainReferences = 0;
 		}
 		defaultDomainReferences = defaultDomainReferences + 1;
@@ -533,12 +533,12 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static void ReleaseDefaultDomainReference()
 	{
-		// es runs only when the count drops to zero, so every EnsureDefaultDomain call must be
+		// FreeDefaultDomainHandle runs only when the count drops to zero, so every EnsureDefaultDomain call must be
 		// matched by exactly one release.
 		defaultDomainReferences = defaultDomainReferences - 1;
 		if (defaultDomainReferences == 0)
 		{
-			es();
+			FreeDefaultDomainHandle();
 		}
 	}
 
@@ -552,9 +552,9 @@ internal partial class Module1
 			// 128 bytes hold 32 slots, which is 128 / 32 = 4 bytes per slot. The stored begin and
 			// end pointers are encoded, and begin equal to end means the exit list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			bi = (void**)_encode_pointer(intPtr.ToPointer());
-			bj = bi;
-			bh = 32u;
+			__onexitbegin_m = (void**)_encode_pointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			// Returns 0 when the default domain could not be ensured. The app domain variant below
 			// returns 1 in every case.
 			result = 1;
@@ -611,24 +611,24 @@ internal partial class Module1
 
 	internal static void SetErrorSamples(int error_samples)
 	{
-		ce = error_samples;
+		errorSamples = error_samples;
 	}
 
 	internal unsafe static void AppendBuffer(float** data, uint length, double amp_left, double amp_right)
 	{
-		fi(data, length, amp_left, amp_right, false);
+		AppendToWaveOut(data, length, amp_left, amp_right, false);
 	}
 
 	internal unsafe static void AppendFinal(double amp_left, double amp_right)
 	{
 		// Null data with length 0 and the final flag set marks the end of the rendered stream.
-		fi(null, 0u, amp_left, amp_right, true);
+		AppendToWaveOut(null, 0u, amp_left, amp_right, true);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ValidateExceedingCallback()
 	{
-		bool result = cm;
+		bool result = pastEnd;
 		return result;
 	}
 
@@ -647,53 +647,53 @@ internal partial class Module1
 	{
 		*(int*)s = _Off;
 		*(long*)((long)s + 8) = 0L;
-		*(int*)((long)s + 16) = cy;
+		*(int*)((long)s + 16) = initialConversionState;
 		return s;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsCfAvailable(int index)
 	{
-		// The table is loaded lazily by fw on the first query.
-		if (!dg)
+		// The table is loaded lazily by LoadAutoPhoneme on the first query.
+		if (!autoPhonemeLoaded)
 		{
-			fw();
+			LoadAutoPhoneme();
 		}
-		// The index must lie in [0, de). For example, with de = 5, index 5 gives false without
-		// reading df.
-		return de != 0 && index >= 0 && (int)de > index && *(byte*)((long)df + index) != 0;
+		// The index must lie in [0, autoPhonemeCount). For example, with autoPhonemeCount = 5, index 5 gives false without
+		// reading autoPhonemeAvailable.
+		return autoPhonemeCount != 0 && index >= 0 && (int)autoPhonemeCount > index && *(byte*)((long)autoPhonemeAvailable + index) != 0;
 	}
 
 	internal unsafe static int GetConsonantLengthCf(int index)
 	{
-		if (!dg)
+		if (!autoPhonemeLoaded)
 		{
-			fw();
+			LoadAutoPhoneme();
 		}
-		// This is a two-level lookup. The int at dd + index*4 selects a slot in dc, and the int in
-		// that slot is returned. For example, if index 2 reads 7 from dd + 8, the result is the
-		// int at dc + 28. An index out of range gives 0.
-		return (de != 0 && index >= 0 && (int)de > index) ? (*(int*)((long)dc + *(int*)((long)dd + (long)index * 4L) * 4)) : 0;
+		// This is a two-level lookup. The int at autoPhonemeSlots + index*4 selects a slot in autoPhonemeLengths, and the int in
+		// that slot is returned. For example, if index 2 reads 7 from autoPhonemeSlots + 8, the result is the
+		// int at autoPhonemeLengths + 28. An index out of range gives 0.
+		return (autoPhonemeCount != 0 && index >= 0 && (int)autoPhonemeCount > index) ? (*(int*)((long)autoPhonemeLengths + *(int*)((long)autoPhonemeSlots + (long)index * 4L) * 4)) : 0;
 	}
 
 	internal unsafe static void ReleaseAutoPhoneme()
 	{
-		// Freeing only happens when the table is loaded. Clearing dg and de makes the next query
-		// reload it through fw.
-		if (dg)
+		// Freeing only happens when the table is loaded. Clearing autoPhonemeLoaded and autoPhonemeCount makes the next query
+		// reload it through LoadAutoPhoneme.
+		if (autoPhonemeLoaded)
 		{
-			gh(dc);
-			gh(df);
-			gh(dd);
-			dg = false;
-			de = 0u;
+			gh(autoPhonemeLengths);
+			gh(autoPhonemeAvailable);
+			gh(autoPhonemeSlots);
+			autoPhonemeLoaded = false;
+			autoPhonemeCount = 0u;
 		}
 	}
 
 	internal static int GetLengthCf()
 	{
-		// When the table is not loaded yet, the value returned by fw is passed straight through.
-		int result = (!dg) ? fw() : ((int)de);
+		// When the table is not loaded yet, the value returned by LoadAutoPhoneme is passed straight through.
+		int result = (!autoPhonemeLoaded) ? LoadAutoPhoneme() : ((int)autoPhonemeCount);
 		return result;
 	}
 }

@@ -37,7 +37,7 @@ public unsafe class ModuleTests
 	public void TouchingTheModuleInitializesIt()
 	{
 		Assert.Equal(1, Module1.moduleInitialized);
-		Assert.True(Module1.initialized && Module1.au && Module1.aw && Module1.ba);
+		Assert.True(Module1.initialized && Module1.perProcessInitialized && Module1.nativeInitialized && Module1.nativeInitializedByStart);
 		Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
 		Assert.Equal(new[] { CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed, CrtImplementationDetails.Progress.State.Completed },
 			new[] { Module1.vtablesState, Module1.nativeState, Module1.perProcessState, Module1.perAppDomainState });
@@ -48,28 +48,28 @@ public unsafe class ModuleTests
 	public void UnloadRunsOnceAndTheLastDomainRunsTheExitLists()
 	{
 		moduleExits = appDomainExits = 0;
-		AddExitEntry(ref Module1.bj, &ModuleExit);
+		AddExitEntry(ref Module1.__onexitend_m, &ModuleExit);
 		AddExitEntry(ref Module1.__onexitend_app_domain, &AppDomainExit);
-		Interlocked.Increment(ref Module1.ax);
+		Interlocked.Increment(ref Module1.domainCount);
 
 		// Another domain still holds the module: only this domain's exit list runs.
 		Module1.DomainUnload(null, EventArgs.Empty);
 		Module1.DomainUnload(null, EventArgs.Empty);
-		Assert.Equal((1, 0, 1), (appDomainExits, moduleExits, Module1.ax));
-		Assert.True(Module1.au);
+		Assert.Equal((1, 0, 1), (appDomainExits, moduleExits, Module1.domainCount));
+		Assert.True(Module1.perProcessInitialized);
 		Assert.True(Module1.__onexitbegin_app_domain == null);
 
 		Module1.ResetUnloadStarted();
 		Module1.DomainUnload(null, EventArgs.Empty);
-		Assert.Equal((1, 1, 0), (appDomainExits, moduleExits, Module1.ax));
-		Assert.False(Module1.au || Module1.aw || Module1.ba);
-		Assert.True(Module1.bi == null);
+		Assert.Equal((1, 1, 0), (appDomainExits, moduleExits, Module1.domainCount));
+		Assert.False(Module1.perProcessInitialized || Module1.nativeInitialized || Module1.nativeInitializedByStart);
+		Assert.True(Module1.__onexitbegin_m == null);
 		Assert.False(Module1.HasDefaultDomain());
 		Assert.True(Module1.NeedsInitialization());
 
 		Restart();
-		Assert.Equal(1, Module1.ax);
-		Assert.True(Module1.au && Module1.aw && Module1.initialized);
+		Assert.Equal(1, Module1.domainCount);
+		Assert.True(Module1.perProcessInitialized && Module1.nativeInitialized && Module1.initialized);
 		Assert.Equal(2, Module1.defaultDomainReferences);
 	}
 
@@ -77,18 +77,18 @@ public unsafe class ModuleTests
 	public void LoadFailuresEndInTheModuleLoadException()
 	{
 		var cause = new InvalidOperationException("cause");
-		var loadFailure = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.gc("The C++ module failed to load.\n", cause));
+		var loadFailure = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.ThrowModuleLoadException("The C++ module failed to load.\n", cause));
 		Assert.Equal("The C++ module failed to load.\n", loadFailure.Message);
 		Assert.Same(cause, loadFailure.InnerException);
 
 		// Cleanup after a failed load runs the exit list; when that fails too, the cause is kept.
 		AddExitEntry(ref Module1.__onexitend_app_domain, &FailingExit);
-		Interlocked.Increment(ref Module1.ax);
+		Interlocked.Increment(ref Module1.domainCount);
 		var cleanupFailure = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.Cleanup(null, cause));
 		Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
 		Assert.Same(cause, cleanupFailure.InnerException);
 		Assert.Contains("exit entry failed", cleanupFailure.Message);
-		Assert.Equal(1, Module1.ax);
+		Assert.Equal(1, Module1.domainCount);
 	}
 
 	[Fact]

@@ -22,9 +22,9 @@ public unsafe class TableTests
 		Assert.Equal((0, 0), (Module1.GetConsonantLengthCf(-1), Module1.GetConsonantLengthCf(8)));
 
 		Module1.ReleaseAutoPhoneme();
-		Assert.False(Module1.dg);
+		Assert.False(Module1.autoPhonemeLoaded);
 		Assert.Equal(75, Module1.GetConsonantLengthCf(3));
-		Assert.True(Module1.dg);
+		Assert.True(Module1.autoPhonemeLoaded);
 	}
 
 	[Fact]
@@ -64,7 +64,7 @@ public unsafe class TableTests
 	{
 		std.streampos position = new std.streampos { offset = 1, position = 99, state = 7 };
 		Module1.InitializeStreamPosition(&position, 42);
-		Assert.Equal((42, 0L, Module1.cy), (position.offset, position.position, position.state));
+		Assert.Equal((42, 0L, Module1.initialConversionState), (position.offset, position.position, position.state));
 	}
 
 	[Fact]
