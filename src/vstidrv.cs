@@ -262,20 +262,17 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool CheckDllMainReason()
 	{
-		// Returns true when the dllmain reason is -1 or the vcclrit reason is not -1. Otherwise it
+		// Returns true when no dllmain reason has been given or a vcclrit reason has. Otherwise it
 		// is true only when the dllmain reason is neither 0 nor 1.
-		bool result = (int)__native_dllmain_reason != -1;
-		bool result2 = (int)__native_vcclrit_reason != -1;
-		bool result3 = (int)__native_dllmain_reason != 1 && (int)__native_dllmain_reason != 0;
-		if (!result)
+		if (__native_dllmain_reason == uint.MaxValue)
 		{
 			return true;
 		}
-		if (result2)
+		if (__native_vcclrit_reason != uint.MaxValue)
 		{
 			return true;
 		}
-		return result3;
+		return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
 	}
 
 	internal unsafe static int KeepAliveCallback(void* cookie)
@@ -287,8 +284,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		bool result = (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && (int)__native_startup_state == 0);
-		return result;
+		return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	internal static void ResetModuleInitialized()
@@ -493,8 +489,7 @@ internal partial class Module1
 	{
 		if (defaultDomainHandle != null)
 		{
-			IntPtr intPtr = new IntPtr(defaultDomainHandle);
-			return (ValueType)GCHandle.FromIntPtr(intPtr);
+			return GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle));
 		}
 		// Returns a boxed GCHandle, or null when no default domain handle has been stored.
 		return null;
@@ -514,9 +509,8 @@ internal partial class Module1
 		{
 			// On the first reference the counter is reset to zero and then incremented to one
 			// below, so a stale count from an earlier domain is dropped.
-			object obj = new object();
 			defaultDomainHandle = null;
-			AllocateDefaultDomainHandle(obj);
+			AllocateDefaultDomainHandle(new object());
 			defaultDomainReferences = 0;
 		}
 		defaultDomainReferences = defaultDomainReferences + 1;
@@ -545,9 +539,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (EnsureDefaultDomain() == flag)
+		if (EnsureDefaultDomain())
 		{
 			// 128 bytes hold 32 slots, which is 128 / 32 = 4 bytes per slot. The stored begin and
 			// end pointers are encoded, and begin equal to end means the exit list is empty.
@@ -565,8 +558,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (EnsureDefaultDomain() == flag)
+		if (EnsureDefaultDomain())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (void**)_encode_pointer(intPtr.ToPointer());
@@ -588,7 +580,7 @@ internal partial class Module1
 		ModuleHandle moduleHandle = GetThisModuleHandle();
 		// The pointer argument actually carries a metadata method token, which is resolved against
 		// this module to get a callable entry point.
-		RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)(void*)methodToken);
+		RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)methodToken);
 		IntPtr functionPointer = methodHandle.GetFunctionPointer();
 		return (delegate*<void*>)functionPointer.ToPointer();
 	}
@@ -628,26 +620,25 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ValidateExceedingCallback()
 	{
-		bool result = pastEnd;
-		return result;
+		return pastEnd;
 	}
 
 	internal unsafe static void CloseWaveReader(wavereader* s)
 	{
 		// The byte at offset 8 records whether the stream at offset 12 is open. Clearing it after
 		// closing makes a second close do nothing.
-		if (*(byte*)((long)s + 8L) != 0)
+		if (s->open != 0)
 		{
-			gp((std.ifstream*)((long)s + 12));
-			*(sbyte*)((long)s + 8) = 0;
+			gp(&s->stream);
+			s->open = 0;
 		}
 	}
 
 	internal unsafe static std.streampos* InitializeStreamPosition(std.streampos* s, int _Off)
 	{
-		*(int*)s = _Off;
-		*(long*)((long)s + 8) = 0L;
-		*(int*)((long)s + 16) = initialConversionState;
+		s->offset = _Off;
+		s->position = 0L;
+		s->state = initialConversionState;
 		return s;
 	}
 
@@ -661,7 +652,7 @@ internal partial class Module1
 		}
 		// The index must lie in [0, autoPhonemeCount). For example, with autoPhonemeCount = 5, index 5 gives false without
 		// reading autoPhonemeAvailable.
-		return autoPhonemeCount != 0 && index >= 0 && (int)autoPhonemeCount > index && *(byte*)((long)autoPhonemeAvailable + index) != 0;
+		return autoPhonemeCount != 0 && index >= 0 && autoPhonemeCount > index && autoPhonemeAvailable[index] != 0;
 	}
 
 	internal unsafe static int GetConsonantLengthCf(int index)
@@ -673,7 +664,7 @@ internal partial class Module1
 		// This is a two-level lookup. The int at autoPhonemeSlots + index*4 selects a slot in autoPhonemeLengths, and the int in
 		// that slot is returned. For example, if index 2 reads 7 from autoPhonemeSlots + 8, the result is the
 		// int at autoPhonemeLengths + 28. An index out of range gives 0.
-		return (autoPhonemeCount != 0 && index >= 0 && (int)autoPhonemeCount > index) ? (*(int*)((long)autoPhonemeLengths + *(int*)((long)autoPhonemeSlots + (long)index * 4L) * 4)) : 0;
+		return (autoPhonemeCount != 0 && index >= 0 && autoPhonemeCount > index) ? autoPhonemeLengths[autoPhonemeSlots[index]] : 0;
 	}
 
 	internal unsafe static void ReleaseAutoPhoneme()
@@ -693,8 +684,7 @@ internal partial class Module1
 	internal static int GetLengthCf()
 	{
 		// When the table is not loaded yet, the value returned by LoadAutoPhoneme is passed straight through.
-		int result = (!autoPhonemeLoaded) ? LoadAutoPhoneme() : ((int)autoPhonemeCount);
-		return result;
+		return (!autoPhonemeLoaded) ? LoadAutoPhoneme() : (int)autoPhonemeCount;
 	}
 }
 namespace Mirebex.Cadencii
