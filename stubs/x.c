@@ -1,5 +1,5 @@
 /* Stand-in for the native library "x.x" (the Windows C runtime, the C++ file stream and the
- * wave-out device), with only the functions that the library's jobs call. The build compiles it
+ * wave-out device), with only the functions that the library calls. The build compiles it
  * to libx.x.so beside vstidrv.dll. The wave-out device plays each buffer at once: it appends the
  * bytes to the raw PCM file named by the environment variable VSTIDRV_WAVE_OUT, when set. */
 #include <stdint.h>
