@@ -11,12 +11,11 @@ internal partial class Module1
 
 	internal static __enative_startup_state __native_startup_state;
 
-	// nativeInitializedByStart: this module's start initialized the native part, so ExitCallback
-	// runs _cexit.
 	internal static bool perProcessInitialized;
 
 	internal static bool nativeInitialized;
 
+	// This module's start initialized the native part, so ExitCallback runs _cexit.
 	internal static bool nativeInitializedByStart;
 
 	// The number of domains the module is loaded in.
